@@ -215,7 +215,7 @@ namespace TaltaNo.FileTransfer.App
             }
             catch (Exception ex)
             {
-                _logger.LogError("Could not send heartbeat due to error! Error message follows ");
+                _logger.LogError("Could not send transferlog due to error! Error message follows ");
                 _logger.LogError(ex.Message);
             }
         }

@@ -52,7 +52,7 @@ namespace TaltaNo.FileTransfer.App
 
                 // The local name keeps only the last part of the key, so keys in different
                 // prefixes with the same file name land on the same local file.
-                string localFullname = _destinationDirectory + @"\" + Path.GetFileName(_sourceKey);
+                string localFullname = Path.Combine(_destinationDirectory, Path.GetFileName(_sourceKey));
                 TransferUtility utility = new TransferUtility(_s3Client);
                 await utility.DownloadAsync(localFullname, _sourceBucket, _sourceKey);
                 // The remote copy is deleted only after the download returns, so a failed download
@@ -65,14 +65,17 @@ namespace TaltaNo.FileTransfer.App
                 
                 _logger.LogInformation("File was downloaded from S3 with success!");
                 await _callbackService.SendTransferlog("DOWN", localFullname, _sourceBucket + @"/" + _sourceKey, filesize, watch.ElapsedMilliseconds);
-                // Raised only on success; on failure the job stays marked as in progress in the
-                // monitor and is not queued again.
-                OnCompleted?.Invoke(this, EventArgs.Empty);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.Message);
                 _logger.LogWarning("File transfer process wasn't completed successfully!");
+            }
+            finally
+            {
+                // Raised on failure too, so that the monitor frees the key and queues the object
+                // again on its next poll.
+                OnCompleted?.Invoke(this, EventArgs.Empty);
             }
         }
     }
