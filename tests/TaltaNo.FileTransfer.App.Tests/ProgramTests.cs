@@ -29,22 +29,23 @@ namespace TaltaNo.FileTransfer.App.Tests
         [Fact]
         public async Task Download_FetchesEachObjectUnderThePrefix_DeletesItAndLogsTheTransfer()
         {
-            string bucket = await NewBucket("out/a.txt", "out/b.txt", "other/c.txt");
+            string bucket = await NewBucket("out/a.txt", "out/b.txt", "out/b/a.txt", "other/c.txt");
             await _s3.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = "out/", ContentBody = "" });
             string local = Directory.CreateTempSubdirectory().FullName;
             using var host = CreateHost((bucket, local));
 
             await host.StartAsync();
-            await Until(async () => (await Transfers(bucket)).Count == 2);
+            await Until(async () => (await Transfers(bucket)).Count == 3);
             await host.StopAsync();
 
             Assert.Equal("out/a.txt", File.ReadAllText(Path.Combine(local, "a.txt")));
             Assert.Equal("out/b.txt", File.ReadAllText(Path.Combine(local, "b.txt")));
+            Assert.Equal("out/b/a.txt", File.ReadAllText(Path.Combine(local, "b", "a.txt")));
             Assert.Equal(new[] { "other/c.txt", "out/" }, await Keys(bucket));
             Assert.All(await Transfers(bucket), record =>
             {
                 Assert.Equal("DOWN", Measure(record, "direction"));
-                Assert.Equal("9", Measure(record, "filesize"));
+                Assert.Equal((Measure(record, "remotename").Length - bucket.Length - 1).ToString(), Measure(record, "filesize"));
             });
         }
 

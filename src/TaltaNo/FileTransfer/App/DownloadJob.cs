@@ -50,8 +50,8 @@ namespace TaltaNo.FileTransfer.App
                 var watch = new Stopwatch();
                 watch.Start();
 
-                // The local name keeps only the last part of the key, so keys in different
-                // prefixes with the same file name land on the same local file.
+                // The local name keeps only the last part of the key; the monitor hands keys of
+                // sub-prefixes a directory of their own.
                 string localFullname = Path.Combine(_destinationDirectory, Path.GetFileName(_sourceKey));
                 TransferUtility utility = new TransferUtility(_s3Client);
                 await utility.DownloadAsync(localFullname, _sourceBucket, _sourceKey);

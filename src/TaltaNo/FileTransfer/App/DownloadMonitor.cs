@@ -138,7 +138,15 @@ namespace TaltaNo.FileTransfer.App
                     _services.GetRequiredService<ILogger<DownloadJob>>(),
                     _services.GetRequiredService<IAmazonS3>(),
                     _services.GetRequiredService<ICallbackService>());
-                job.Initialize(srcBucket, srcKey, _directory);
+                // Keys below sub-prefixes keep their folders under the local path, so that objects
+                // with the same file name in different sub-prefixes don't overwrite each other; a
+                // folder that would lead outside the local path is dropped.
+                string localDirectory = Path.Combine(_directory, Path.GetDirectoryName(srcKey.Substring(_remotePath?.Length ?? 0).TrimStart('/')) ?? string.Empty);
+                if (!Path.GetFullPath(localDirectory + "/").StartsWith(Path.GetFullPath(_directory + "/")))
+                {
+                    localDirectory = _directory;
+                }
+                job.Initialize(srcBucket, srcKey, localDirectory);
                 job.OnCompleted += onDownloadCompleted;
                 _jobQueue.EnqueueJob(job);
             }
