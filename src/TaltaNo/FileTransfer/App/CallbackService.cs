@@ -7,7 +7,6 @@ using Amazon.TimestreamWrite.Model;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System.Reflection;
-using DimensionType = Amazon.TimestreamWrite.MeasureValueType;
 
 namespace TaltaNo.FileTransfer.App
 {
@@ -146,7 +145,7 @@ namespace TaltaNo.FileTransfer.App
                             Dimensions = _heartbeatDimensions,
                             MeasureName = "eventtype",
                             MeasureValue = eventtype,
-                            MeasureValueType = DimensionType.VARCHAR,
+                            MeasureValueType = MeasureValueType.VARCHAR,
                             Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(),
                         }
                     }
@@ -195,14 +194,14 @@ namespace TaltaNo.FileTransfer.App
                         {
                             Dimensions = _transfersDimensions,
                             MeasureName = "NA",
-                            MeasureValueType = DimensionType.MULTI,
+                            MeasureValueType = MeasureValueType.MULTI,
                             MeasureValues = new List<MeasureValue>
                             {
-                                new MeasureValue() { Name = "direction", Value = direction, Type = DimensionType.VARCHAR },
-                                new MeasureValue() { Name = "localname", Value = localfilename, Type = DimensionType.VARCHAR },
-                                new MeasureValue() { Name = "remotename", Value = remotefilename, Type = DimensionType.VARCHAR },
-                                new MeasureValue() { Name = "filesize", Value = filesize.ToString(), Type = DimensionType.BIGINT},
-                                new MeasureValue() { Name = "duration", Value = duration.ToString(), Type = DimensionType.BIGINT}
+                                new MeasureValue() { Name = "direction", Value = direction, Type = MeasureValueType.VARCHAR },
+                                new MeasureValue() { Name = "localname", Value = localfilename, Type = MeasureValueType.VARCHAR },
+                                new MeasureValue() { Name = "remotename", Value = remotefilename, Type = MeasureValueType.VARCHAR },
+                                new MeasureValue() { Name = "filesize", Value = filesize.ToString(), Type = MeasureValueType.BIGINT},
+                                new MeasureValue() { Name = "duration", Value = duration.ToString(), Type = MeasureValueType.BIGINT}
                             },
                             Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString()
                         }
