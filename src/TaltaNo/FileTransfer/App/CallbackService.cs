@@ -152,7 +152,7 @@ namespace TaltaNo.FileTransfer.App
                 };
 
                 var client = await GetClientAsync();
-                var response = await client.WriteRecordsAsync(writeRecordsRequest);
+                await client.WriteRecordsAsync(writeRecordsRequest);
                 _logger.LogInformation($"Heartbeat sent with type {eventtype}!");
             }
             catch (Exception ex)
@@ -209,7 +209,7 @@ namespace TaltaNo.FileTransfer.App
                 };
 
                 var client = await GetClientAsync();
-                var response = await client.WriteRecordsAsync(writeRecordsRequest);
+                await client.WriteRecordsAsync(writeRecordsRequest);
                 _logger.LogInformation($"Transferlog sent!");
             }
             catch (Exception ex)

@@ -92,7 +92,7 @@ namespace TaltaNo.FileTransfer.App
                     MaxKeys = 100
                 };
 
-                ListObjectsV2Response response = new ListObjectsV2Response();
+                ListObjectsV2Response response;
                 do
                 {
                     response = await _s3Client.ListObjectsV2Async(request);
