@@ -129,9 +129,9 @@ namespace TaltaNo.FileTransfer.App
         {
             string key = GetFilenameKey(srcBucket, srcKey);
             Guid newJob = Guid.NewGuid();
-            var userval = _inProgress.GetOrAdd(key, newJob);
+            var claimingJob = _inProgress.GetOrAdd(key, newJob);
             _logger.LogDebug($"Files in progress: {_inProgress.Count()}");
-            if (userval.Equals(newJob))
+            if (claimingJob.Equals(newJob))
             {
                 _logger.LogInformation("Creating new job for file: " + key);
                 var job = new DownloadJob(
