@@ -64,7 +64,7 @@ namespace TaltaNo.FileTransfer.App
                 watch.Stop();
                 
                 _logger.LogInformation("File was downloaded from S3 with success!");
-                await _callbackService.SendTransferlog("DOWN", localFullname, _sourceBucket + @"/" + _sourceKey, filesize, watch.ElapsedMilliseconds);
+                await _callbackService.SendTransferlog(TransferDirection.Download, localFullname, _sourceBucket + @"/" + _sourceKey, filesize, watch.ElapsedMilliseconds);
             }
             catch (Exception ex)
             {

@@ -1,8 +1,7 @@
 namespace TaltaNo.FileTransfer.App
 {
     /// <summary>
-    /// Direction codes as written to the transfer log; "DOWN" matches the literal used by
-    /// DownloadJob.
+    /// Direction codes as written to the transfer log; DownloadJob reports with Download.
     /// </summary>
     public static class TransferDirection
     {
